@@ -46,7 +46,7 @@ namespace Dynamo.MCP.Server
             builder.Services
                 .AddMcpServer(options => options.ServerInfo = new Implementation
                 {
-                    Name = "Dynamo MCP Server",
+                    Name = "MCPServer",
                     Version = dynamoVersion.ToString(),
                 })
                 .WithHttpTransport();
