@@ -35,11 +35,6 @@ namespace Dynamo.MCP.Server
             Version dynamoVersion,
             object dynamoViewModel)
         {
-            if (app != null)
-            {
-                return (false, "MCP server is already running");
-            }
-
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
