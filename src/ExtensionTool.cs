@@ -494,6 +494,12 @@ namespace Dynamo.MCP
                     return;
                 }
 
+                // As in McpExtension.Ready: Startup has already logged a version below 4.0.0.
+                if (dynamoVersion < new Version(4, 0, 0))
+                {
+                    return;
+                }
+
                 var result = McpServerLoader.LoadAndInitialize(viewLoadedParams.CommandExecutive, dynamoModel, dynamoVersion, dynamoViewModel);
                 if (result.Success)
                 {

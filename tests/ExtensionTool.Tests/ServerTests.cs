@@ -70,6 +70,19 @@ namespace Dynamo.MCP.Tests
         }
 
         [Fact]
+        public void LoadedBelowFourStartsNoServer()
+        {
+            var extension = new McpViewExtension();
+            var log = ExtensionTests.Log(extension);
+            extension.Startup(new ViewStartupParams(new Version(3, 6, 0)));
+
+            extension.Loaded(DesktopSession(new DynamoViewModel(new DynamoModel(cliMode: false))));
+            extension.Shutdown();
+
+            Assert.True(Assert.Single(log).IsError);
+        }
+
+        [Fact]
         public void LoadedWithoutAViewModelLogsAnErrorAndStartsNothing()
         {
             var extension = new McpViewExtension();
